@@ -84,7 +84,8 @@ public class Network
     /// </summary>
     public List<(string, bool, long)> PingCommonDNSServers()
     {
-        string[] hosts = ["8.8.8.8", "8.8.4.4", "1.1.1.1", "1.0.0.1"];
+        // SHOW_DNS_SERVERS="127.0.0.1,127.0.0.2" pings those two hosts instead of the four servers.
+        string[] hosts = Environment.GetEnvironmentVariable("SHOW_DNS_SERVERS")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? ["8.8.8.8", "8.8.4.4", "1.1.1.1", "1.0.0.1"];
         List<(string, bool, long)> results = new List<(string, bool, long)>();
         using (Ping ping = new Ping())
         {
@@ -143,7 +144,7 @@ public class Network
             using (TcpClient scanner = new TcpClient())
             {
                 // Attempt to connect with a 500ms timeout.
-                scanner.ConnectAsync("192.168.0.1", 80).Wait(500);
+                scanner.ConnectAsync(ip, 80).Wait(500);
 
                 // List open local TCP ports
                 IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();

@@ -196,7 +196,7 @@ public class Pc
         // Trim removes the trailing newline that /proc and /sys files end with. Any failure,
         // including a missing file or a permission error, becomes "", which Dash later shows as
         // "-".
-        try { return File.ReadAllText(path).Trim(); } catch (Exception) { return ""; }
+        try { return System.IO.File.ReadAllText(path).Trim(); } catch (Exception) { return ""; }
     }
 
     // Pull the value out of lines shaped like "Machine: x86_64" - the layout

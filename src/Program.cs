@@ -251,7 +251,7 @@ class Program
                     break;
                 case "net":
                     if (i + 1 >= args.Length) break;
-                    d.Info(args[i + 1]);
+                    Network.GetOpenPorts(args[i + 1]);
                     i++;
                     break;
                 case "pc":
