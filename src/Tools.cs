@@ -530,8 +530,9 @@ public class Tools
             return;
         }
         var table = new Table().Border(TableBorder.Rounded).BorderColor(Color.Grey);
-        foreach (var column in new[] { "Name", "Image", "State", "Status", "Ports", "Mounts", "ID" })
+        foreach (var column in new[] { "Name", "Image", "State", "Status", "Ports", "Mounts" })
             table.AddColumn($"[yellow]{column}[/]");
+        table.AddColumn(new TableColumn("[yellow]ID[/]").NoWrap());
         foreach (var (container, name) in shown)
         {
             var state = container.State ?? "";
