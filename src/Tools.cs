@@ -336,10 +336,9 @@ public class Tools
         var matcher = Matcher(name, useRegex, true);
         var root = StartFolder(path);
         if (matcher == null || root == null) return;
-        var extension = ext == "" ? "" : "." + ext.TrimStart('.');
         var found = Folders(root, false).SelectMany(FilesIn)
             .Where(f => IsMatch(matcher, f.Name) || IsMatch(matcher, Path.GetFileNameWithoutExtension(f.Name)))
-            .Where(f => extension == "" || f.Extension.Equals(extension, StringComparison.OrdinalIgnoreCase))
+            .Where(f => HasExtension(f, ext))
             .Where(f => f.FullName.Contains(filter, StringComparison.OrdinalIgnoreCase))
             .OrderBy(f => f.FullName, StringComparer.OrdinalIgnoreCase).ToList();
         if (found.Count == 0)
@@ -369,7 +368,6 @@ public class Tools
         var matcher = Matcher(text, useRegex, false);
         var root = StartFolder(path);
         if (matcher == null || root == null) return;
-        var extension = ext == "" ? "" : "." + ext.TrimStart('.');
         var table = new Table().Border(TableBorder.Rounded).BorderColor(Color.Grey);
         table.AddColumn("[yellow]File[/]");
         table.AddColumn(new TableColumn("[yellow]Line[/]").NoWrap());
@@ -377,7 +375,7 @@ public class Tools
         int files = 0, matches = 0;
         var candidates = Folders(root, true).SelectMany(FilesIn)
             .Where(f => f.Length <= MaxTextFileSize)
-            .Where(f => extension == "" || f.Extension.Equals(extension, StringComparison.OrdinalIgnoreCase))
+            .Where(f => HasExtension(f, ext))
             .OrderBy(f => f.FullName, StringComparer.OrdinalIgnoreCase);
         foreach (var file in candidates)
         {
@@ -445,6 +443,10 @@ public class Tools
         AnsiConsole.Write(table);
         AnsiConsole.MarkupLine($"[grey]{found.Count} folder{(found.Count == 1 ? "" : "s")} found.[/]");
     }
+
+    // ext is given with or without its dot: "cs" and ".cs" both keep "a.cs" and "B.CS", "" keeps all.
+    private static bool HasExtension(FileInfo file, string ext) =>
+        ext == "" || file.Extension.Equals("." + ext.TrimStart('.'), StringComparison.OrdinalIgnoreCase);
 
     // The matcher, or null after printing the same message Pc prints for an invalid expression.
     private static Regex? Matcher(string filter, bool useRegex, bool whole)
