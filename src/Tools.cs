@@ -116,9 +116,10 @@ public class Tools
             table.AddRow(cells.ToArray());
         }
         Formatter.FormatCSV(table);
+        var rowCount = $"{data.Count} row{(data.Count == 1 ? "" : "s")}.";
         AnsiConsole.MarkupLine(header
-            ? $"[grey]{data.Count} rows. The first row was detected as the header, so it names the columns.[/]"
-            : $"[grey]{data.Count} rows. No header row was detected, so the columns are numbered and the first row is data.[/]");
+            ? $"[grey]{rowCount} The first row was detected as the header, so it names the columns.[/]"
+            : $"[grey]{rowCount} No header row was detected, so the columns are numbered and the first row is data.[/]");
     }
 
     /// <summary>
