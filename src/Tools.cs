@@ -156,13 +156,8 @@ public class Tools
             return;
         }
         var extension = Path.GetExtension(path);
-        var lines = Highlight(SplitLines(System.IO.File.ReadAllText(path)), extension);
-        if (lines == null)
-        {
+        if (!WriteLines(SplitLines(System.IO.File.ReadAllText(path)), extension, mode, count, lineNumbers))
             AnsiConsole.MarkupLine($"[yellow]There is no syntax highlighting for '{Markup.Escape(extension)}' files, so the file is not shown.[/]");
-            return;
-        }
-        WriteLines(lines, mode, count, lineNumbers);
     }
 
     /// <summary>
@@ -195,7 +190,7 @@ public class Tools
             var reason = Regex.Replace(e.Message, @"\s*LineNumber:.*$", "");
             AnsiConsole.MarkupLine($"[red]This is not valid JSON (line {e.LineNumber + 1}, column {e.BytePositionInLine + 1}):[/] {Markup.Escape(reason)}");
         }
-        WriteLines(Highlight(SplitLines(shown), ".json")!, mode, count, lineNumbers);
+        WriteLines(SplitLines(shown), ".json", mode, count, lineNumbers);
     }
 
     /// <summary>
@@ -221,7 +216,7 @@ public class Tools
             AnsiConsole.MarkupLine($"[red]This is not valid {(isXaml ? "XAML" : "XML")} (line {e.LineNumber}, column {e.LinePosition}):[/] {Markup.Escape(reason)}");
             lines = SplitLines(text);
         }
-        WriteLines(Highlight(lines, ".xml")!, mode, count, lineNumbers);
+        WriteLines(lines, ".xml", mode, count, lineNumbers);
     }
 
     /// <summary>
@@ -285,7 +280,7 @@ public class Tools
     /// [#569CD6]class[/]. The tokenizer's state runs from line to line, so a comment opened on one
     /// line is still a comment on the next.
     /// </summary>
-    private static List<string>? Highlight(List<string> lines, string extension)
+    private static List<string>? Highlight(IEnumerable<string> lines, string extension)
     {
         var options = new RegistryOptions(ThemeName.DarkPlus);
         var scope = options.GetScopeByExtension(extension);
@@ -313,14 +308,21 @@ public class Tools
         return result;
     }
 
-    // Prints the lines head or tail keeps; with line numbers, "tail 3" of a 50-line file shows 48,
-    // 49 and 50.
-    private static void WriteLines(List<string> lines, string mode, int count, bool lineNumbers)
+    /// <summary>
+    /// Prints the lines head or tail keeps, highlighted by the grammar of extension; false, with
+    /// nothing printed, when there is no such grammar. Only the lines up to the last one shown are
+    /// highlighted, from the top, since each line's colours depend on the lines before it. With line
+    /// numbers, "tail 3" of a 50-line file shows 48, 49 and 50.
+    /// </summary>
+    private static bool WriteLines(List<string> lines, string extension, string mode, int count, bool lineNumbers)
     {
         var (first, last) = Slice(lines.Count, mode, count);
+        var shown = Highlight(lines.Take(last), extension);
+        if (shown == null) return false;
         var width = last.ToString().Length;
         for (int i = first; i < last; i++)
-            AnsiConsole.MarkupLine(lineNumbers ? $"[grey]{(i + 1).ToString().PadLeft(width)}[/]  {lines[i]}" : lines[i]);
+            AnsiConsole.MarkupLine(lineNumbers ? $"[grey]{(i + 1).ToString().PadLeft(width)}[/]  {shown[i]}" : shown[i]);
+        return true;
     }
 
     // ------------------------------------------------------------------
