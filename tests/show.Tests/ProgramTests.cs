@@ -31,8 +31,7 @@ public class ProgramTests
     [Fact]
     public void FileShowsDetailsOrSaysItIsMissing()
     {
-        var folder = Show.Folder();
-        System.IO.File.WriteAllText(Path.Combine(folder, "a.txt"), "abc");
+        var folder = Show.FolderWith("a.txt", "abc");
         var output = Show.Run(["file", "a.txt"], folder);
         Assert.Contains("a.txt", output);
         Assert.Contains("3 bytes", output);
@@ -74,8 +73,7 @@ public class ProgramTests
     [Fact]
     public void SeveralCommandsRunInOrderAndAnUnknownWordIsReported()
     {
-        var folder = Show.Folder();
-        System.IO.File.WriteAllText(Path.Combine(folder, "a.txt"), "abc");
+        var folder = Show.FolderWith("a.txt", "abc");
         var output = Show.Run(["drives", "file", "a.txt", "bogus"], folder);
         Assert.True(output.IndexOf("Fixed") < output.IndexOf("a.txt"));
         Assert.Contains("Unknown command: bogus.", output);

@@ -1,7 +1,8 @@
 /*
  * Starts the built show as its users do, with arguments, in a folder of the test's choosing, and
  * returns everything it printed. Output is redirected, so Spectre writes plain text 80 columns
- * wide. Folder() makes a new empty folder for a test's own files.
+ * wide. Folder() makes a new empty folder for a test's own files, FolderWith() one holding a
+ * file.
  */
 using System.Diagnostics;
 
@@ -40,6 +41,14 @@ internal static class Show
     {
         var folder = Path.Combine(Path.GetTempPath(), "show-tests", Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    // A new folder holding one file.
+    public static string FolderWith(string name, string text)
+    {
+        var folder = Folder();
+        System.IO.File.WriteAllText(Path.Combine(folder, name), text);
         return folder;
     }
 }

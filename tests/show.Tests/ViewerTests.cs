@@ -6,17 +6,10 @@ namespace show.Tests;
 
 public class ViewerTests
 {
-    private static string InFolder(string name, string text)
-    {
-        var folder = Show.Folder();
-        System.IO.File.WriteAllText(Path.Combine(folder, name), text);
-        return folder;
-    }
-
     [Fact]
     public void CsvNamesTheColumnsFromAHeaderAndNumbersTheTailRowsAsInTheFile()
     {
-        var folder = InFolder("people.csv", "Name,Age,City\nAnn,31,Oslo\nBob,42,\"Bergen, NO\"\nCid,29,Rome\n");
+        var folder = Show.FolderWith("people.csv", "Name,Age,City\nAnn,31,Oslo\nBob,42,\"Bergen, NO\"\nCid,29,Rome\n");
         var all = Show.Run(["csv", "people.csv"], folder);
         Assert.Matches(@"│ # │ Name │ Age │ City +│", all);
         Assert.Matches(@"│ 2 │ Bob +│ 42 +│ Bergen, NO │", all);
@@ -36,7 +29,7 @@ public class ViewerTests
     [InlineData("Name,Name,City")]
     public void CsvReadsAFirstRowThatIsNotAllDistinctTextAsData(string firstRow)
     {
-        var folder = InFolder("data.csv", firstRow + "\nAnn,31,Oslo\n");
+        var folder = Show.FolderWith("data.csv", firstRow + "\nAnn,31,Oslo\n");
         var output = Show.Run(["csv", "data.csv"], folder);
         Assert.Matches(@"│ # │ Col 1 │ Col 2 +│ Col 3 │", output);
         Assert.Matches(@"│ 1 │ Name ", output);
@@ -46,7 +39,7 @@ public class ViewerTests
     [Fact]
     public void CodeShowsHeadAndTailWithTheFilesLineNumbers()
     {
-        var folder = InFolder("Sample.cs", string.Join("\n", Enumerable.Range(1, 12).Select(n => $"int v{n} = {n};")) + "\n");
+        var folder = Show.FolderWith("Sample.cs", string.Join("\n", Enumerable.Range(1, 12).Select(n => $"int v{n} = {n};")) + "\n");
         var head = Show.Run(["code", "Sample.cs", "head", "2", "-n"], folder);
         Assert.Equal("1  int v1 = 1;\n2  int v2 = 2;\n", head);
         var tail = Show.Run(["code", "Sample.cs", "tail", "2", "-n"], folder);
@@ -57,7 +50,7 @@ public class ViewerTests
     [Fact]
     public void CodeShowsNothingOfAnUnknownOrMissingFile()
     {
-        var folder = InFolder("notes.zzz", "secret words\n");
+        var folder = Show.FolderWith("notes.zzz", "secret words\n");
         var unknown = Show.Run(["code", "notes.zzz"], folder);
         Assert.Contains("There is no syntax highlighting for '.zzz' files", unknown);
         Assert.DoesNotContain("secret", unknown);
@@ -68,7 +61,7 @@ public class ViewerTests
     public void JsonLaysOutTextFilesAndPipedInput()
     {
         Assert.Equal("{\n  \"a\": 1,\n  \"b\": [\n    2,\n    3\n  ]\n}\n", Show.Run("json", "{\"a\":1,\"b\":[2,3]}"));
-        var folder = InFolder("data.json", "{\n  // note\n  \"a\": \"café\", \"b\": [1,],\n}\n");
+        var folder = Show.FolderWith("data.json", "{\n  // note\n  \"a\": \"café\", \"b\": [1,],\n}\n");
         Assert.Equal("{\n  \"a\": \"café\",\n  \"b\": [\n    1\n  ]\n}\n", Show.Run(["json", "data.json"], folder));
         Assert.Equal("4    ]\n5  }\n", Show.Run(["json", "tail", "2", "-n"], folder, "{\"b\":[1]}"));
     }
@@ -84,7 +77,7 @@ public class ViewerTests
     [Fact]
     public void XmlIsLaidOutWithTwoSpacesOrReportedWhenInvalid()
     {
-        var folder = InFolder("a.xml", "<?xml version=\"1.0\"?><root><a x=\"1\" y=\"2\">t &amp; u</a><b/><!-- c --></root>");
+        var folder = Show.FolderWith("a.xml", "<?xml version=\"1.0\"?><root><a x=\"1\" y=\"2\">t &amp; u</a><b/><!-- c --></root>");
         Assert.Equal("<?xml version=\"1.0\"?>\n<root>\n  <a x=\"1\" y=\"2\">t &amp; u</a>\n  <b />\n  <!-- c -->\n</root>\n",
             Show.Run(["xml", "a.xml"], folder));
         var invalid = Show.Run("xml", "<a>\n<b></a>");
