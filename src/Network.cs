@@ -143,8 +143,9 @@ public class Network
         {
             using (TcpClient scanner = new TcpClient())
             {
-                // Attempt to connect with a 500ms timeout.
-                scanner.ConnectAsync(ip, 80).Wait(500);
+                // Attempt to connect with a 500ms timeout. A refused or unreachable address ends the
+                // attempt, not the listing: ContinueWith turns its failure into a finished task.
+                scanner.ConnectAsync(ip, 80).ContinueWith(_ => { }).Wait(500);
 
                 // List open local TCP ports
                 IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();

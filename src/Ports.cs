@@ -168,9 +168,10 @@ public class Ports
     private static (string Address, int Port) SplitEndpoint(string text)
     {
         int colon = text.LastIndexOf(':');
-        // Text with no colon, or with a non-numeric tail such as "*:*", yields port -1, which
-        // every parser skips.
-        if (colon < 0 || !int.TryParse(text[(colon + 1)..], out int port))
+        // Text with no colon, with a non-numeric tail such as "*:*", or a connection such as lsof's
+        // "10.0.0.5:54321->10.0.0.1:53", whose last colon is the peer's, yields port -1, which
+        // every parser skips: a connected socket is not an open port.
+        if (colon < 0 || text.Contains("->") || !int.TryParse(text[(colon + 1)..], out int port))
             return ("", -1);
         string address = text[..colon].Trim('[', ']').Split('%')[0];
         return (address == "*" ? "0.0.0.0" : address, port);

@@ -116,8 +116,16 @@ public class NetTests
     }
 
     [Fact]
-    public void NetReportsAnAddressThatRefuses()
+    public void NetStillListsWhenTheAddressRefuses()
     {
-        Assert.Contains("Error retrieving open ports:", Show.Run("net", "127.0.0.1"));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var output = Show.Run("net", "127.0.0.1");
+            Assert.Contains($"TCP 127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}", output);
+            Assert.DoesNotContain("Error retrieving open ports:", output);
+        }
+        finally { listener.Stop(); }
     }
 }
