@@ -726,24 +726,24 @@ public class Pc
         // that name are then counted, with or without a window.
         foreach (var name in all.Where(p => mine != null || p.Title != "").Select(p => p.Name).Distinct())
         {
-            var Processs = all.Where(p => p.Name == name).ToList();
+            var group = all.Where(p => p.Name == name).ToList();
             // The largest process with a window if there is one, otherwise the largest.
-            var winners = Processs.Where(p => p.Title != "");
+            var withWindow = group.Where(p => p.Title != "");
             // For example, with three processes of one name, one with a window using 50 MB and two
             // without using 300 MB each, the 50 MB one is chosen, and its pid and title are kept.
-            var processs = winners.OrderByDescending(p => p.Ram).FirstOrDefault() ?? Processs.OrderByDescending(p => p.Ram).First();
-            if (matcher == null || Tools.IsMatch(matcher, name) || Tools.IsMatch(matcher, processs.Title))
+            var chosen = withWindow.OrderByDescending(p => p.Ram).FirstOrDefault() ?? group.OrderByDescending(p => p.Ram).First();
+            if (matcher == null || Tools.IsMatch(matcher, name) || Tools.IsMatch(matcher, chosen.Title))
             {
                 // The app record sums RAM, CPU time, cores and threads over the whole group,
                 // counts CPU as known if any member was measured, and takes the earliest start
                 // time, with Min skipping null start times.
-                apps.Add(new ProcInfo(processs.Pid, name, Processs.Sum(p => p.Ram),
-                    Processs.Any(p => p.CpuKnown), TimeSpan.FromTicks(Processs.Sum(p => p.CpuTime.Ticks)),
-                    Processs.Sum(p => p.Cores), Processs.Sum(p => p.Threads),
-                    processs.Title, Processs.Min(p => p.Started)));
+                apps.Add(new ProcInfo(chosen.Pid, name, group.Sum(p => p.Ram),
+                    group.Any(p => p.CpuKnown), TimeSpan.FromTicks(group.Sum(p => p.CpuTime.Ticks)),
+                    group.Sum(p => p.Cores), group.Sum(p => p.Threads),
+                    chosen.Title, group.Min(p => p.Started)));
                 // grouped keeps the process count for each name for the Procs column, since
                 // ProcInfo has no field for it.
-                grouped[name] = Processs.Count;
+                grouped[name] = group.Count;
             }
         }
         // On Windows with no filter, an empty list means no process had a window title.
