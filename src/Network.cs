@@ -65,9 +65,7 @@ public class Network
         // and interface output.
         try
         {
-            Network networkClass = new Network();
-
-            Spectre.Console.AnsiConsole.Write(Formatter.FormatIPAddress(networkClass.GetLocalIPAddress()));
+            Spectre.Console.AnsiConsole.Write(Formatter.FormatIPAddress(GetLocalIPAddress()));
             Spectre.Console.AnsiConsole.Write(Formatter.FormatLocalPingResults(PingCommonDNSServers()));
             Spectre.Console.AnsiConsole.Write(Formatter.FormatEthernetInterfaces(GetEthernetInterfaces()));
         }
@@ -119,17 +117,17 @@ public class Network
     {
         NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
 
-        List<NetworkInterface> essentialInterfaces = new List<NetworkInterface>();
+        List<NetworkInterface> activeInterfaces = new List<NetworkInterface>();
 
         foreach (NetworkInterface ni in interfaces)
         {
             if (ni.OperationalStatus == OperationalStatus.Up) // Only active interfaces
             {
-                essentialInterfaces.Add(ni);
+                activeInterfaces.Add(ni);
             }
         }
 
-        return essentialInterfaces;
+        return activeInterfaces;
     }
 
     /// <summary>

@@ -225,7 +225,6 @@ class Program
                     break;
                 case "apps" or "services":
                     // the mode may be a status filter or a regular expression matched against app/service names
-                    var appMode = command;
                     string appsMode = "";
                     if (i + 1 < args.Length)
                     {
@@ -234,7 +233,7 @@ class Program
                     }
                     // Both branches take the same optional word, which is passed with the regex
                     // flag to the matching Pc method.
-                    if (appMode == "services") { new Pc().DisplayServices(appsMode, useRegex); } else { new Pc().DisplayApps(appsMode, useRegex); }
+                    if (command == "services") { new Pc().DisplayServices(appsMode, useRegex); } else { new Pc().DisplayApps(appsMode, useRegex); }
                     break;
                 case "ports":
                     string portsMode = "";
@@ -246,8 +245,7 @@ class Program
                     new Ports().Display(portsMode);
                     break;
                 case "ip":
-                    Network net1 = new Network();
-                    net1.DisplayLocalIPAddress();
+                    new Network().DisplayLocalIPAddress();
                     break;
                 case "net":
                     if (i + 1 >= args.Length) break;
