@@ -142,7 +142,7 @@ namespace show
             {                
                 // Integer division truncates, for example 5,242,880 bytes gives 5 MB, and 1.9 MB
                 // worth of bytes shows as 1 MB.
-                long dirSize = (long)sizes[i] / 1024 / 1024; // Convert bytes to MB
+                long dirSize = sizes[i] / 1024 / 1024; // Convert bytes to MB
                 table.AddRow(
                     $"[orange1]{Markup.Escape(dirInfo[i].Name)}[/]", 
                     $"[PaleGreen1]{dirSize} MB[/]", 
@@ -168,7 +168,7 @@ namespace show
             long segmentsSum = 0;
             for (int i = 0; i < dirInfo.Length; i++)
             {
-                chart.AddItem(  dirInfo[i].Name, (double)sizes[i], palette[i]);       
+                chart.AddItem(  dirInfo[i].Name, sizes[i], palette[i]);       
                 segmentsSum += sizes[i];
             }
             // Whatever the sub-directories do not account for is treated as files held directly in
@@ -177,7 +177,7 @@ namespace show
             long remainder = rootSize - segmentsSum;
             if (remainder > 0)
             {
-                chart.AddItem("This Folder ["+ dirInfo[0].Parent.Name+ "]", (double)remainder, Spectre.Console.Color.Grey);
+                chart.AddItem("This Folder ["+ dirInfo[0].Parent.Name+ "]", remainder, Spectre.Console.Color.Grey);
             }            
             return chart; // Return the chart for the sub-directories size breakdown
         }
@@ -254,7 +254,7 @@ namespace show
             {                
                 // Segments are sized by total capacity, so the chart compares drive sizes with
                 // each other, not used against free space.
-                chart.AddItem(drives[i].Name, (double)drives[i].TotalSize, colors[i]);                
+                chart.AddItem(drives[i].Name, drives[i].TotalSize, colors[i]);                
             }            
             return chart; // Return the chart for the drive size breakdown
         }
@@ -348,9 +348,6 @@ namespace show
             // attributes fall back the same way when absent.
             string version = assembly.GetName().Version?.ToString() ?? "Unknown";
 
-            // Build the summary table
-            var table = new Table().Border(TableBorder.Rounded)
-            .BorderColor(Spectre.Console.Color.Grey);
             // The banner goes through AnsiConsole while the following lines use plain
             // Console.WriteLine, so they are written one after the other to the same terminal.
             AnsiConsole.Write(new FigletText("show"));
